@@ -1,0 +1,231 @@
+using System;
+using System.Threading;
+
+using Com.HP.App.HPTools.LogTools;
+
+namespace Com.HP.App.HPToolkit.HPStreams
+{
+	/// <summary>
+	/// Summary description for CompositeStreams.cs.
+	/// Used when connecting to printers and other "Composite I/O" devices.
+	/// </summary>
+	public class CompositeStream : HPStream
+	{
+		private bool _didChannelOpen = false;
+
+		private ILogger m_logger;
+		private ICompStreamsInterface m_compStreamsInterface; 
+		private bool					_UseUIO = false;
+
+		/// <summary>
+		/// A timeout of -1 becomes 60000, but the value is not passed on to the native layer.
+		/// </summary>
+		public CompositeStream(string address, int timeOut, ILogger logger):base(address)
+		{
+			m_logger = logger;
+			if ( timeOut == -1 )
+			{
+				timeOut = 60000;
+			}
+
+			// When UIO is present it takes priority. Otherwise the composite I/O library is used.
+			_UseUIO = UIOUSBCompStreamInterface.isPresent();
+			if( _UseUIO ) {
+				m_logger.LogInfo("CompositeStreams(): using UIO", LogMessageType.Debug);
+				m_compStreamsInterface = new UIOUSBCompStreamInterface();
+			} else {
+				m_logger.LogInfo("CompositeStreams(): using Composite I/O", LogMessageType.Debug);
+				m_compStreamsInterface = new USBCompStreamsInterface();
+			}
+		
+			// The channel is opened in the constructor. A failure throws, so no object exists
+			// without an open channel.
+			_didChannelOpen = m_compStreamsInterface.OpenBulkShim(address);
+			if ( !_didChannelOpen )
+			{
+				throw new Exception("CompositeStreams constructor, could not connect: " + address);
+			}
+		}
+		
+		public override void Close()
+		{
+			if(_didChannelOpen)
+			{
+				bool isRecordClosed = false;
+				isRecordClosed = m_compStreamsInterface.CloseBulkShim();
+				if(!isRecordClosed)
+				{
+					throw new Exception("CompositeStreams.CloseBulk(): " + Address);
+				}
+			}
+			
+			base.Close();
+		}
+		
+		public override bool CanRead
+		{
+			get
+			{
+				return true;
+			}
+		}
+		
+		public override bool CanWrite
+		{
+			get
+			{
+				return true;
+			}
+		}
+		
+		public override bool CanSeek
+		{
+			get
+			{
+				return false;
+			}
+		}
+		
+		public override long Length
+		{
+			get
+			{
+				return 0;
+			}
+		}
+
+		public override long Position
+		{
+			get
+			{
+				return 0;
+			}
+			set
+			{
+				// Position always reads 0, so this check never passes and the setter does nothing.
+				if(Position > 0)
+				{
+					Position = value;
+				}
+			}
+		}
+		
+		public override int Read()
+		{
+			int returnValue = -1;
+			
+			if(_didChannelOpen)
+			{
+				byte[] returnBuffer = new byte[1];
+				
+				// The three-argument Read returns 0 on failure, never -1, so a failed read gives
+				// back byte 0.
+				returnValue = Read(returnBuffer, 0, 1);
+				
+				if(returnValue != -1)
+				{
+					returnValue = returnBuffer[0];
+				}
+			}
+			
+			return returnValue;
+		}
+		
+		public override int Read(byte[] buffer)
+		{
+			ulong size = 0;
+
+			if(_didChannelOpen)
+			{
+				size = (ulong)buffer.Length;
+				bool isReceived = false;
+				
+				isReceived = m_compStreamsInterface.ReadBulkShim(buffer, ref size);
+				
+				if(!isReceived)
+				{
+					return -1;
+				}
+			}
+			
+			return (int)size;
+		}
+		
+		/// <summary>
+		/// The whole temporary buffer of count bytes is copied into buffer at offset, even when
+		/// fewer bytes arrive. The return value is the count the device reported.
+		/// </summary>
+		public override int Read(byte[] buffer, int offset, int count)
+		{
+			byte[] returnBuffer = buffer;
+			ulong count2 = (ulong)count;
+			byte[] byteBuffer = new byte[count2];
+			
+			if(_didChannelOpen && count2 != 0)
+			{
+				bool isReceived = false;   
+				isReceived = m_compStreamsInterface.ReadBulkShim(byteBuffer, ref count2); 
+				if(!isReceived)
+				{
+					return 0;
+				}
+
+                    for(int i = 0; i < byteBuffer.Length; i++)
+                    {
+					    returnBuffer[i + offset] = byteBuffer[i];
+                    }
+
+				    return (int)count2;
+			}
+			else
+			{
+				return 0;
+			}
+		}
+		
+		/// <summary>
+		/// Copies the slice [offset, offset+count) before sending. The slice must lie inside
+		/// buffer.
+		/// </summary>
+		public override void Write(byte[] buffer, int offset, int count)
+		{
+			int count2 = count;
+			byte[] returnBuffer = buffer;
+			byte[] byteBuffer = new byte[count2];
+			
+			for(int i = 0; i < byteBuffer.Length; i++)
+			{
+				byteBuffer[i] = returnBuffer[i + offset];
+			}
+			
+			if(_didChannelOpen)
+			{
+				ulong byteBufferLength = (ulong)count2;
+				bool isSented = false;
+                    
+				        isSented = m_compStreamsInterface.WriteBulkShim(byteBuffer, ref byteBufferLength);
+				        if(!isSented)
+				        {
+					        throw new Exception("CompositeStreams.WriteBulk(): " + Address);
+				        }
+
+                        // Each successful write blocks for half a second.
+                        Thread.Sleep(500);
+
+			}
+		}
+		
+		public override void Flush()
+		{
+		}
+		
+		public override long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			return 0;
+		}
+		
+		public override void SetLength(long value)
+		{
+		}
+	}
+}

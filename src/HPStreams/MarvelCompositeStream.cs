@@ -1,0 +1,202 @@
+using System;
+using System.Threading;
+
+using Com.HP.App.HPTools.LogTools;
+
+namespace Com.HP.App.HPToolkit.HPStreams
+{
+	/// <summary>
+	/// Summary description for MarvelCompositeStream.cs.
+	/// Used when connecting to printers and other "Composite I/O" devices.
+	/// </summary>
+	public class MarvelCompositeStream:HPStream
+	{
+		private bool _didChannelOpen = false;
+
+		public MarvelCompositeStream(string address):base(address)
+		{
+			// A failure to open throws, so every instance starts with an open channel.
+			_didChannelOpen = MarvelUSBCompStreamsInterface.OpenBulk(address);
+			if ( !_didChannelOpen )
+			{
+				throw new Exception("MarvelCompositeStream constructor, could not connect: " + Address);
+			}
+		}
+		
+		public override void Close()
+		{
+			if(_didChannelOpen)
+			{
+				bool isRecordClosed = false;
+                    isRecordClosed = MarvelUSBCompStreamsInterface.CloseBulk();
+				if(!isRecordClosed)
+				{
+					throw new Exception("MarvelCompositeStream.CloseBulk(): " + Address);
+				}
+			}
+			
+			base.Close();
+		}
+		
+		public override bool CanRead
+		{
+			get
+			{
+				return true;
+			}
+		}
+		
+		public override bool CanWrite
+		{
+			get
+			{
+				return true;
+			}
+		}
+		
+		public override bool CanSeek
+		{
+			get
+			{
+				return false;
+			}
+		}
+		
+		public override long Length
+		{
+			get
+			{
+				return 0;
+			}
+		}
+
+		public override long Position
+		{
+			get
+			{
+				return 0;
+			}
+			set
+			{
+				if(Position > 0)
+				{
+					Position = value;
+				}
+			}
+		}
+		
+		public override int Read()
+		{
+			int returnValue = -1;
+			
+			if(_didChannelOpen)
+			{
+				byte[] returnBuffer = new byte[1];
+				
+				// A failed read returns 0, not -1, so the caller gets byte 0.
+				returnValue = Read(returnBuffer, 0, 1);
+				
+				if(returnValue != -1)
+				{
+					returnValue = returnBuffer[0];
+				}
+			}
+			
+			return returnValue;
+		}
+		
+		public override int Read(byte[] buffer)
+		{
+			ulong size = 0;
+
+			if(_didChannelOpen)
+			{
+				size = (ulong)buffer.Length;
+				bool isReceived = false;
+				
+				isReceived = MarvelUSBCompStreamsInterface.ReadBulk(buffer, ref size);
+				
+				if(!isReceived)
+				{
+					return -1;
+				}
+			}
+			
+			return (int)size;
+		}
+		
+		/// <summary>
+		/// All count bytes of the temporary buffer are copied, whatever the device returned.
+		/// </summary>
+		public override int Read(byte[] buffer, int offset, int count)
+		{
+			byte[] returnBuffer = buffer;
+			ulong count2 = (ulong)count;
+			byte[] byteBuffer = new byte[count2];
+			
+			if(_didChannelOpen && count2 != 0)
+			{
+				bool isReceived = false;
+				
+				isReceived = MarvelUSBCompStreamsInterface.ReadBulk(byteBuffer, ref count2);
+				
+				if(!isReceived)
+				{
+					return 0;
+				}
+
+                    for(int i = 0; i < byteBuffer.Length; i++)
+                    {
+					    returnBuffer[i + offset] = byteBuffer[i];
+                    }
+
+				    return (int)count2;
+			}
+			else
+			{
+				return 0;
+			}
+		}
+		
+		public override void Write(byte[] buffer, int offset, int count)
+		{
+			int count2 = count;
+			byte[] returnBuffer = buffer;
+			byte[] byteBuffer = new byte[count2];
+			
+			for(int i = 0; i < byteBuffer.Length; i++)
+			{
+				byteBuffer[i] = returnBuffer[i + offset];
+			}
+			
+			if(_didChannelOpen)
+			{
+				ulong byteBufferLength = (ulong)count2;
+				bool isSented = false;
+				
+				isSented = MarvelUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
+				
+				if(!isSented)
+				{
+					throw new Exception("MarvelCompositeStream.WriteBulk(): " + Address);
+				}
+
+                    // Each successful write blocks for half a second.
+                    Thread.Sleep(500);
+			}
+		}
+		
+		public override void Flush()
+		{
+		}
+		
+		public override long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			return 0;
+		}
+		
+		public override void SetLength(long value)
+		{
+		}
+	}
+}
