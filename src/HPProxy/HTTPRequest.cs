@@ -104,7 +104,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 		public int ConnectionTimeout {get; set;}
 
 		/// <summary>
-		/// Set true only when the password assigned is null.
+		/// True when a password was set.
 		/// </summary>
 		public bool PasswordSet {get; private set;}
 
@@ -113,7 +113,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 			set
 			{
 				_password = value;
-				PasswordSet = (null == _password);
+				PasswordSet = (null != _password);
 			}
 		}
 		
@@ -157,9 +157,8 @@ namespace Com.HP.App.HPToolkit.HPProxy
 				}
 				else
 				{
-					// This is a count of characters, not bytes, so it matches the byte count only
-					// for single-byte text.
-					AddHeader("CONTENT-LENGTH",Body.Length.ToString());
+					// The request is sent as UTF-8, so the length is the body's UTF-8 byte count.
+					AddHeader("CONTENT-LENGTH",Encoding.UTF8.GetByteCount(Body).ToString());
 				}
 			}
 			else

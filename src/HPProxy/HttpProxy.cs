@@ -400,6 +400,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                     if (null != _logger) _logger.LogThreadID("Performing a streams Write call.", tid, LogMessageType.VERBOSE);
 
                     _streams.Write(output, 0, length);
+                    _streams.Flush();
 
                     if (null != _logger) _logger.LogThreadID("Successfully completed the Write call.", tid, LogMessageType.VERBOSE);
 

@@ -113,7 +113,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 			string line = headers[0];
         	
 			// parse the response code
-			string[] tokens = line.Split(new char[]{' '});
+			string[] tokens = line.Split(new char[]{' '}, 3);
 			ResponseVersion = tokens[0];
 			ResponseCode = tokens[1];
 			if (tokens.Length > 2)

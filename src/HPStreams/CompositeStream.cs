@@ -18,7 +18,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		private bool					_UseUIO = false;
 
 		/// <summary>
-		/// A timeout of -1 becomes 60000, but the value is not passed on to the native layer.
+		/// A timeout of -1 becomes 60000. The timeout is set on the channel before it is opened.
 		/// </summary>
 		public CompositeStream(string address, int timeOut, ILogger logger):base(address)
 		{
@@ -38,6 +38,8 @@ namespace Com.HP.App.HPToolkit.HPStreams
 				m_compStreamsInterface = new USBCompStreamsInterface();
 			}
 		
+			m_compStreamsInterface.SetTimeoutShim((ulong)timeOut);
+
 			// The channel is opened in the constructor. A failure throws, so no object exists
 			// without an open channel.
 			_didChannelOpen = m_compStreamsInterface.OpenBulkShim(address);
@@ -118,11 +120,8 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			{
 				byte[] returnBuffer = new byte[1];
 				
-				// The three-argument Read returns 0 on failure, never -1, so a failed read gives
-				// back byte 0.
-				returnValue = Read(returnBuffer, 0, 1);
-				
-				if(returnValue != -1)
+				// The three-argument Read returns 0 on a failed or empty read: that gives -1.
+				if(Read(returnBuffer, 0, 1) > 0)
 				{
 					returnValue = returnBuffer[0];
 				}

@@ -92,9 +92,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
             if (_didChannelOpen)
             {
                 byte[] data = new byte[1];
-                val = Read(data, 0, 1);
-
-                if (val != -1)
+                if (Read(data, 0, 1) > 0)
                 {
                     val = data[0];
                 }

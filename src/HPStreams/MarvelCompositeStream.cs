@@ -16,7 +16,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		public MarvelCompositeStream(string address):base(address)
 		{
 			// A failure to open throws, so every instance starts with an open channel.
-			_didChannelOpen = MarvelUSBCompStreamsInterface.OpenBulk(address);
+			_didChannelOpen = LegacyUSBCompStreamsInterface.OpenBulk(address);
 			if ( !_didChannelOpen )
 			{
 				throw new Exception("MarvelCompositeStream constructor, could not connect: " + Address);
@@ -28,7 +28,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			if(_didChannelOpen)
 			{
 				bool isRecordClosed = false;
-                    isRecordClosed = MarvelUSBCompStreamsInterface.CloseBulk();
+                    isRecordClosed = LegacyUSBCompStreamsInterface.CloseBulk();
 				if(!isRecordClosed)
 				{
 					throw new Exception("MarvelCompositeStream.CloseBulk(): " + Address);
@@ -93,10 +93,8 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			{
 				byte[] returnBuffer = new byte[1];
 				
-				// A failed read returns 0, not -1, so the caller gets byte 0.
-				returnValue = Read(returnBuffer, 0, 1);
-				
-				if(returnValue != -1)
+				// A failed or empty read returns 0: that gives -1.
+				if(Read(returnBuffer, 0, 1) > 0)
 				{
 					returnValue = returnBuffer[0];
 				}
@@ -114,7 +112,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 				size = (ulong)buffer.Length;
 				bool isReceived = false;
 				
-				isReceived = MarvelUSBCompStreamsInterface.ReadBulk(buffer, ref size);
+				isReceived = LegacyUSBCompStreamsInterface.ReadBulk(buffer, ref size);
 				
 				if(!isReceived)
 				{
@@ -138,7 +136,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			{
 				bool isReceived = false;
 				
-				isReceived = MarvelUSBCompStreamsInterface.ReadBulk(byteBuffer, ref count2);
+				isReceived = LegacyUSBCompStreamsInterface.ReadBulk(byteBuffer, ref count2);
 				
 				if(!isReceived)
 				{
@@ -174,7 +172,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 				ulong byteBufferLength = (ulong)count2;
 				bool isSented = false;
 				
-				isSented = MarvelUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
+				isSented = LegacyUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
 				
 				if(!isSented)
 				{
