@@ -9,7 +9,6 @@
 #include <netdb.h>
 #include <poll.h>
 #include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 #include <unistd.h>
@@ -267,11 +266,11 @@ int ExclusiveBulkCheckPermission(const char *port, const char *key)
 
 int ExclusiveBulkLock(const char *port, const char *key, unsigned long duration)
 {
-	int i = find_lock(port);
+	int i = find_lock(port), j;
 
-	if (i >= 0 && !ExclusiveBulkCheckPermission(port, key))
+	if (i >= 0 && !expired(i) && strcmp(locks[i].key, key) != 0)
 		return 0;
-	for (int j = 0; i < 0 && j < MAX_LOCKS; j++)
+	for (j = 0; i < 0 && j < MAX_LOCKS; j++)
 		if (locks[j].port[0] == '\0' || expired(j))
 			i = j;
 	if (i < 0 || strlen(port) >= sizeof locks[i].port || strlen(key) >= sizeof locks[i].key)
