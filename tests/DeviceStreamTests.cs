@@ -45,6 +45,7 @@ static class Device
 		Assert.Equal('i', stream.Read());
 		Assert.Equal(-1, stream.Read());
 		stream.Close();
+		stream.Dispose();
 	}
 }
 
@@ -69,6 +70,7 @@ public class CompositeStreamTests
 		Assert.Equal("hello", Encoding.ASCII.GetString(buffer, 0, 5));
 		Assert.Equal(-1, stream.Read());
 		stream.Close();
+		stream.Dispose();
 		served.Wait();
 	}
 
@@ -156,6 +158,27 @@ public class Dot4StreamTests
 		string[] address = Device.Listen(Device.Echo, out served).Split(':');
 
 		Device.AssertEchoedByteByByte(new Dot4Stream(address[0], int.Parse(address[1]), "PRINT", true));
+		served.Wait();
+	}
+
+	[Fact]
+	public void FailedReadGivesNoBytes()
+	{
+		Task served;
+		string[] address = Device.Listen(s => s.Read(new byte[1], 0, 1), out served).Split(':');
+		Dot4StreamsInterface.SetTimeout(200);
+		try
+		{
+			Dot4Stream stream = new Dot4Stream(address[0], int.Parse(address[1]), "PRINT", true);
+
+			Assert.Equal(0, stream.Read(new byte[4], 0, 4));
+			Assert.Equal(-1, stream.ReadByte());
+			stream.Close();
+		}
+		finally
+		{
+			Dot4StreamsInterface.SetTimeout(0);
+		}
 		served.Wait();
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Com.HP.App.HPToolkit.HPProxy;
@@ -91,6 +92,53 @@ public class HttpProxyTests
 		Assert.Equal("/new", proxy.Location);
 		Assert.Equal("/new", proxy.Response.ResponseLocation);
 		Assert.Empty(proxy.ResponseData);
+	}
+
+	[Fact]
+	public void BodyWithoutLengthRunsToTheCloseUnlessTheStatusHasNone()
+	{
+		HttpProxy proxy = new HttpProxy();
+
+		Assert.Equal(HttpProxyReturnValue.Success, Run(proxy, "HTTP/1.0 200 OK\r\n\r\nuntil close"));
+		Assert.Equal("until close", Encoding.UTF8.GetString(proxy.ResponseData));
+
+		Run(proxy, "HTTP/1.1 304 Not Modified\r\n\r\nHTTP/1.1 200 OK");
+		Assert.Null(proxy.ResponseData);
+	}
+
+	[Fact]
+	public void HeadersAreFoundUnderTurkishCulture()
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+		try
+		{
+			HttpProxy proxy = new HttpProxy();
+
+			HttpProxyReturnValue result = Run(proxy, "HTTP/1.1 302 Found\r\nLocation: /new\r\nConnection: close\r\nTransfer-Encoding: chunked\r\n\r\n2\r\nok\r\n0\r\n\r\n");
+
+			Assert.Equal(HttpProxyReturnValue.SuccessClose, result);
+			Assert.Equal("/new", proxy.Location);
+			Assert.Equal("/new", proxy.Response.ResponseLocation);
+			Assert.Equal("ok", Encoding.UTF8.GetString(proxy.ResponseData));
+
+			HttpRequest request = new HttpRequest("/x");
+			request.AddHeader("Cookie", "a=b");
+			Assert.Contains("\r\nCOOKIE:a=b", request.Request);
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
+	}
+
+	[Fact]
+	public void ResponseWithOnlyACodeHasNoHeaders()
+	{
+		HttpResponse response = new HttpResponse("500");
+
+		Assert.Null(response.ResponseLocation);
+		Assert.Empty(response.HeaderValues);
 	}
 
 	[Fact]

@@ -191,7 +191,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 		{
 			// Names are trimmed and upper-cased, so a repeated name overwrites the earlier value
 			// instead of adding a header.
-			_headerTable[headerName.Trim().ToUpper()] = headerValue;
+			_headerTable[headerName.Trim().ToUpperInvariant()] = headerValue;
 		}
 
 		public Hashtable RequestHeaderTable

@@ -102,6 +102,11 @@ namespace Com.HP.App.HPToolkit.HPProxy
         /// </summary>
         protected string _location;
 
+        /// <summary>
+        /// The body has neither length nor chunks, so it runs until the connection closes
+        /// </summary>
+        protected bool _bodyEndsAtClose;
+
         private ILogger _logger;
 
         /// <summary>
@@ -373,7 +378,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
         /// <param name="charEncoding"></param>
         protected void SetCharacterEncoding(Encoding charEncoding)
         {
-            if (_charEncoding != null) _charEncoding = charEncoding;
+            if (charEncoding != null) _charEncoding = charEncoding;
         }
 
         /// <summary>
@@ -543,6 +548,10 @@ namespace Com.HP.App.HPToolkit.HPProxy
             bool containsLocation = TestResponseHeaderForLocation(headers);
 
             _connectionClosed = TestResponseHeaderForConnectionClose(headers);
+
+            // With neither, the body runs until the connection closes; 1xx, 204 and 304 responses carry none
+            _bodyEndsAtClose = !containsLength && !containsChunked
+                && !System.Text.RegularExpressions.Regex.IsMatch(headers[0], @"^\S+ (1\d\d|204|304)\b");
         }
 
         /// <summary>
@@ -593,9 +602,9 @@ namespace Com.HP.App.HPToolkit.HPProxy
             //   So, then data transfer will not be prematurely terminated.
 
             //build the list of Transfer-Encoding strings to look for
-            // (header keys are upper-cased with the current culture)
+            // (header keys are upper-cased with the invariant culture, so every culture looks for the same key)
             string firstItem = "TRANSFER-ENCODING";
-            string secondItem = "TRANSFER-ENCODİNG";
+            string secondItem = "TRANSFER-ENCODING";
 
             string tEncodingFound;
             string currentCulture = System.Globalization.CultureInfo.CurrentCulture.Name;
@@ -603,7 +612,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 
             if (currentCulture.ToLower().StartsWith("tr"))
             {
-                // Turkish culture possesses the dotted 'i'
+                // Turkish culture possesses the dotted 'i', which the invariant upper-casing avoids
                 tEncodingFound = secondItem;
             }
             else
@@ -696,7 +705,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                 string headerValue = string.Empty;
                 if (colon != -1)
                 {
-                    headerKey = headers[i].Substring(0, colon).ToUpper();
+                    headerKey = headers[i].Substring(0, colon).ToUpperInvariant();
                     headerValue = headers[i].Substring(colon + 1).Trim();
                 }
                 else
@@ -764,6 +773,22 @@ namespace Com.HP.App.HPToolkit.HPProxy
 
                 _rawResponse.Append(Encoding.UTF8.GetString(body));
                 return body;   
+            }
+            else if (_bodyEndsAtClose)
+            {
+                MemoryStream received = new MemoryStream();
+                try
+                {
+                    _streams.CopyTo(received);
+                }
+                catch (Exception e)
+                {
+                    throw new ReadException(e, received.ToArray());
+                }
+
+                body = received.ToArray();
+                _rawResponse.Append(Encoding.UTF8.GetString(body));
+                return body;
             }
             else
             {
@@ -886,7 +911,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                 }
             }
 
-            _rawResponse.Append(line);
+            _rawResponse.Append(line, 0, ind);
 
             // convert the chunk size string to a number
             string strLine = new string(line, 0, ind - 2).Trim();

@@ -76,6 +76,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
 		/// <param name="responseCode">HTTP response code.</param>
         public HttpResponse(string responseCode)
         {
+            _headers = new Hashtable();
             ResponseCode = responseCode;
         }
 
@@ -131,7 +132,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                 string headerKey = string.Empty; string headerValue = string.Empty;
                 if (colon != -1)
                 {
-                    headerKey = headers[i].Substring(0, colon).ToUpper();
+                    headerKey = headers[i].Substring(0, colon).ToUpperInvariant();
                     headerValue = headers[i].Substring(colon + 1).Trim();
                 }
                 else

@@ -53,6 +53,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		{
 			if(_didChannelOpen)
 			{
+				_didChannelOpen = false;
 				bool isRecordClosed = false;
 				isRecordClosed = m_compStreamsInterface.CloseBulkShim();
 				if(!isRecordClosed)

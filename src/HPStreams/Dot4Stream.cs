@@ -30,6 +30,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
         {
             if (_didChannelOpen)
             {
+                _didChannelOpen = false;
                 bool success = Dot4StreamsInterface.Close();
                 if (!success)
                 {
@@ -139,7 +140,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
                 bool success = Dot4StreamsInterface.Read(newBuf, ref inBufSize);
                 if (!success)
                 {
-                    return -1;
+                    return 0;
                 }
 
                 // copy the data into the output buffer

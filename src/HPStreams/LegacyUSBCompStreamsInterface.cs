@@ -54,7 +54,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
             ///      the read timeout set by the flagged read command.
             /// </summary>
 		    [DllImportAttribute("FXCompChannel", EntryPoint = "SetTimeout")]
-            public static extern void SetTimeout(ulong timeout);
+            public static extern void SetTimeout(uint timeout);
         #endregion
 
         /// <summary>

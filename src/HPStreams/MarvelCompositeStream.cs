@@ -27,6 +27,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		{
 			if(_didChannelOpen)
 			{
+				_didChannelOpen = false;
 				bool isRecordClosed = false;
                     isRecordClosed = LegacyUSBCompStreamsInterface.CloseBulk();
 				if(!isRecordClosed)

@@ -66,7 +66,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			ref ulong size);
 
 		[DllImportAttribute("hpbuio32", EntryPoint = "SetTimeout")]
-		public static extern void SetTimeout(ulong timeout);
+		public static extern void SetTimeout(uint timeout);
 
         [DllImportAttribute("hpbuio32", EntryPoint = "SetOpenTimeout")]
         public static extern void SetOpenTimeout(ulong timeout);
@@ -77,7 +77,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 
 		[DllImportAttribute("hpbuio32", EntryPoint = "ExclusiveBulkLock")]
 		[return: MarshalAsAttribute(UnmanagedType.Bool)]
-		public static extern bool ExclusiveBulkLock(string port, string key, ulong duration);
+		public static extern bool ExclusiveBulkLock(string port, string key, uint duration);
 
 		[DllImportAttribute("hpbuio32", EntryPoint = "ExclusiveBulkUnlock")]
 		[return: MarshalAsAttribute(UnmanagedType.Bool)]
@@ -149,7 +149,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 
 		public void SetTimeoutShim(ulong timeout)
 		{
-			SetTimeout(timeout);
+			SetTimeout((uint)timeout);
 		}
 
         public void SetOpenTimeoutShim(ulong timeout)
@@ -164,7 +164,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
 	
 		public bool ExclusiveBulkLockShim(string port, string key, ulong duration)
 		{
-			return ExclusiveBulkLock(port, key, duration);
+			return ExclusiveBulkLock(port, key, (uint)duration);
 		}
 	
 		public bool ExclusiveBulkUnlockShim(string port, string key)
