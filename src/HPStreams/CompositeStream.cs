@@ -54,9 +54,9 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			if(_didChannelOpen)
 			{
 				_didChannelOpen = false;
-				bool isRecordClosed = false;
-				isRecordClosed = m_compStreamsInterface.CloseBulkShim();
-				if(!isRecordClosed)
+				bool isChannelClosed = false;
+				isChannelClosed = m_compStreamsInterface.CloseBulkShim();
+				if(!isChannelClosed)
 				{
 					throw new Exception("CompositeStreams.CloseBulk(): " + Address);
 				}
@@ -201,10 +201,10 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			if(_didChannelOpen)
 			{
 				ulong byteBufferLength = (ulong)count2;
-				bool isSented = false;
+				bool isSent = false;
                     
-				        isSented = m_compStreamsInterface.WriteBulkShim(byteBuffer, ref byteBufferLength);
-				        if(!isSented)
+				        isSent = m_compStreamsInterface.WriteBulkShim(byteBuffer, ref byteBufferLength);
+				        if(!isSent)
 				        {
 					        throw new Exception("CompositeStreams.WriteBulk(): " + Address);
 				        }

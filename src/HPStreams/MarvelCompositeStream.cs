@@ -28,9 +28,9 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			if(_didChannelOpen)
 			{
 				_didChannelOpen = false;
-				bool isRecordClosed = false;
-                    isRecordClosed = LegacyUSBCompStreamsInterface.CloseBulk();
-				if(!isRecordClosed)
+				bool isChannelClosed = false;
+                    isChannelClosed = LegacyUSBCompStreamsInterface.CloseBulk();
+				if(!isChannelClosed)
 				{
 					throw new Exception("MarvelCompositeStream.CloseBulk(): " + Address);
 				}
@@ -171,11 +171,11 @@ namespace Com.HP.App.HPToolkit.HPStreams
 			if(_didChannelOpen)
 			{
 				ulong byteBufferLength = (ulong)count2;
-				bool isSented = false;
+				bool isSent = false;
 				
-				isSented = LegacyUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
+				isSent = LegacyUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
 				
-				if(!isSented)
+				if(!isSent)
 				{
 					throw new Exception("MarvelCompositeStream.WriteBulk(): " + Address);
 				}
