@@ -127,7 +127,6 @@ namespace Com.HP.App.HPToolkit.HPStreams
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            byte[] outBuf = buffer; 
             ulong inBufSize = (ulong)count;
 
             // create a temp buffer, so we don't mess up anything
@@ -146,7 +145,7 @@ namespace Com.HP.App.HPToolkit.HPStreams
                 // copy the data into the output buffer
                 for (int i = 0; i < newBuf.Length; i++)
                 {
-                    outBuf[i+offset] = newBuf[i];
+                    buffer[i+offset] = newBuf[i];
                 }
                   
                 return (int)inBufSize;
@@ -160,21 +159,18 @@ namespace Com.HP.App.HPToolkit.HPStreams
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            int bufferSize = count;
-            byte[] inBuf = buffer;
-
             // create a temp buffer, so we don't mess up anything
-            byte[] newBuf = new byte[bufferSize];
+            byte[] newBuf = new byte[count];
 
             for (int i = 0; i < newBuf.Length; i++)
             {
-                newBuf[i] = inBuf[i + offset];
+                newBuf[i] = buffer[i + offset];
             }
   
             // make sure we have not closed the channel
             if (_didChannelOpen)
             {
-                ulong bufSize = (ulong)bufferSize;
+                ulong bufSize = (ulong)count;
                 bool success = Dot4StreamsInterface.Write(newBuf, ref bufSize);
                 if (!success)
                 {

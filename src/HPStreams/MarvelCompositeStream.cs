@@ -129,15 +129,14 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		/// </summary>
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			byte[] returnBuffer = buffer;
-			ulong count2 = (ulong)count;
-			byte[] byteBuffer = new byte[count2];
+			ulong size = (ulong)count;
+			byte[] byteBuffer = new byte[size];
 			
-			if(_didChannelOpen && count2 != 0)
+			if(_didChannelOpen && size != 0)
 			{
 				bool isReceived = false;
 				
-				isReceived = LegacyUSBCompStreamsInterface.ReadBulk(byteBuffer, ref count2);
+				isReceived = LegacyUSBCompStreamsInterface.ReadBulk(byteBuffer, ref size);
 				
 				if(!isReceived)
 				{
@@ -146,10 +145,10 @@ namespace Com.HP.App.HPToolkit.HPStreams
 
                     for(int i = 0; i < byteBuffer.Length; i++)
                     {
-					    returnBuffer[i + offset] = byteBuffer[i];
+					    buffer[i + offset] = byteBuffer[i];
                     }
 
-				    return (int)count2;
+				    return (int)size;
 			}
 			else
 			{
@@ -159,18 +158,16 @@ namespace Com.HP.App.HPToolkit.HPStreams
 		
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			int count2 = count;
-			byte[] returnBuffer = buffer;
-			byte[] byteBuffer = new byte[count2];
+			byte[] byteBuffer = new byte[count];
 			
 			for(int i = 0; i < byteBuffer.Length; i++)
 			{
-				byteBuffer[i] = returnBuffer[i + offset];
+				byteBuffer[i] = buffer[i + offset];
 			}
 			
 			if(_didChannelOpen)
 			{
-				ulong byteBufferLength = (ulong)count2;
+				ulong byteBufferLength = (ulong)count;
 				bool isSent = false;
 				
 				isSent = LegacyUSBCompStreamsInterface.WriteBulk(byteBuffer, ref byteBufferLength);
