@@ -24,15 +24,15 @@ namespace CompioWorkaround {
 			// Only reads from the device when the buffer is empty. On a failed read the count
 			// stays zero and nothing is copied.
 			if (fByteCount == 0) {
-				ulong fByteCountSaved = 2048;
+				ulong bytesRead = (ulong)fByteBuffer.Length;
 				_UseUIO = HPStreams.UIOUSBCompStreamInterface.isPresent();
 				if( _UseUIO ) {
-					rc = HPStreams.UIOUSBCompStreamInterface.ReadBulk(fByteBuffer, ref fByteCountSaved);
+					rc = HPStreams.UIOUSBCompStreamInterface.ReadBulk(fByteBuffer, ref bytesRead);
 				} else {
-					rc = HPStreams.USBCompStreamsInterface.ReadBulk(fByteBuffer, ref fByteCountSaved);
+					rc = HPStreams.USBCompStreamsInterface.ReadBulk(fByteBuffer, ref bytesRead);
 				}
 				if( rc == true ) {
-					fByteCount = fByteCountSaved;
+					fByteCount = bytesRead;
 				}
 			}
 			if( rc == true ) {
