@@ -601,27 +601,9 @@ namespace Com.HP.App.HPToolkit.HPProxy
             //
             //   So, then data transfer will not be prematurely terminated.
 
-            //build the list of Transfer-Encoding strings to look for
-            // (header keys are upper-cased with the invariant culture, so every culture looks for the same key)
-            string firstItem = "TRANSFER-ENCODING";
-            string secondItem = "TRANSFER-ENCODING";
-
-            string tEncodingFound;
-            string currentCulture = System.Globalization.CultureInfo.CurrentCulture.Name;
-            string temp;
-
-            if (currentCulture.ToLower().StartsWith("tr"))
-            {
-                // Turkish culture possesses the dotted 'i', which the invariant upper-casing avoids
-                tEncodingFound = secondItem;
-            }
-            else
-            {
-                tEncodingFound = firstItem;
-            }
-
-
-            temp = GetHeaderValue(headers, tEncodingFound);
+            // Header keys are upper-cased with the invariant culture, so every culture
+            // (Turkish too, with its dotted 'i') looks for the same key
+            string temp = GetHeaderValue(headers, "TRANSFER-ENCODING");
             if (temp != null && temp.ToUpper().Equals("CHUNKED"))
             {
                 SetHeaderFlags(ACTION_CHUNKED);
