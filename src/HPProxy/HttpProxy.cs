@@ -861,7 +861,6 @@ namespace Com.HP.App.HPToolkit.HPProxy
             char[] line = new char[10];
             int ind = 0, nextChar;
             bool read = false;
-            Exception theRealException;
 
             char cr = (char)13, lf = (char)10;
             while (!read)
@@ -873,8 +872,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                 }
                 catch(Exception ex)
                 {
-                    theRealException = ex;
-                    throw new ReadException(theRealException);
+                    throw new ReadException(ex);
                 }
 
                 ind++;
@@ -919,9 +917,7 @@ namespace Com.HP.App.HPToolkit.HPProxy
                 }
                 catch (Exception ex)
                 {
-                    // this is our 'real' exception here
-                    theRealException = ex;
-                    throw new ReadException(theRealException);
+                    throw new ReadException(ex);
                 }
             }
 
